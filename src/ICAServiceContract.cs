@@ -12,7 +12,10 @@ namespace Bentley.Connect.Advisor.ServiceContract
         [OperationContract]
         bool IsServiceAlive();
 
-        [OperationContract]
+        /// <summary>
+        /// Asks the helper to exit. One-way, since the helper may be gone before a reply.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
         void ExitService();
 
         [OperationContract]

@@ -48,7 +48,8 @@ namespace Bentley.Connect.Advisor.Service
                     break;
                 }
             }
-            host.Close();
+            // ExitService is one-way, so no reply is left to send: stop listening at once.
+            host.Abort();
             ready.Close();
         }
 

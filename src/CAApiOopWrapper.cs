@@ -96,6 +96,11 @@ namespace Bentley.Connect.Advisor.OopWrapper
         /// </summary>
         private CAApiDataContract m_apiData;
 
+        /// <summary>
+        /// The factory of m_proxy, aborted when the service process is ended
+        /// </summary>
+        private ChannelFactory<ICAServiceContract> m_factory;
+
         protected CAApiOopWrapper(CAApiDataContract apiData)
         {
             m_apiData = apiData;
@@ -210,13 +215,14 @@ namespace Bentley.Connect.Advisor.OopWrapper
         int ICAApi.FinishInitialize()
         {
             int retVal = -1;
-            // FinishInitialize never starts a helper. With none running it reports 0, and it
-            // passes no init action because it only applies to a helper that is already up.
+            // FinishInitialize starts no helper of its own: with none running it reports 0. A
+            // helper that its retry starts again is sent the API data first, as for every call.
             if (!IsServiceResponsive())
             {
                 return 0; // nothing more to do
             }
-            if (!ExecuteOperation("API.FinishInitialize", null, 
+            if (!ExecuteOperation("API.FinishInitialize", 
+                                () => BeginInitializeImpl(),
                                 () => retVal = m_proxy.FinishInitialize(), true))
             {
                 return -1;
@@ -408,7 +414,8 @@ namespace Bentley.Connect.Advisor.OopWrapper
             {
                 return 0; // nothing more to do
             }
-            if (!ExecuteOperation("API2.FinishInitialize", null,
+            if (!ExecuteOperation("API2.FinishInitialize",
+                                () => BeginInitializeImpl(),
                                 () => retVal = m_proxy.FinishInitialize(), true))
             {
                 return -1;
@@ -781,11 +788,12 @@ namespace Bentley.Connect.Advisor.OopWrapper
             EventWaitHandle iAmReady = new EventWaitHandle(false, EventResetMode.ManualReset,
                                                             iReadyStr, out bool createdNew);
             // If the name already exists, another party owns the event and its signal would mean
-            // nothing here. The method starts over with fresh random names. This handle is never
-            // closed on this path.
+            // nothing here. The method closes its handle to it and starts over with fresh random
+            // names.
             if (!createdNew)
             {
                 CALogger.Instance.Error("Service ready handle already exists!");
+                iAmReady.Close();
                 StartServiceProcess();
                 return;
             }
@@ -817,21 +825,31 @@ namespace Bentley.Connect.Advisor.OopWrapper
             CALogger.Instance.Info("__CA_SERVICE_HOST_PROCESS_ID : " 
                                     + Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture));
 
-            // start the service
-            string servicePath = GetServicePath();
-            m_process = new Process();
-            m_process.StartInfo.FileName = servicePath;
-            m_process.StartInfo.WorkingDirectory = Path.GetDirectoryName(servicePath);
-            m_process.StartInfo.UseShellExecute = false;
-            m_process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            m_process.StartInfo.CreateNoWindow = true;
-            m_process.Start();
+            bool serviceReady;
+            try
+            {
+                // start the service
+                string servicePath = GetServicePath();
+                // m_process is set once the helper has started: a process that never started
+                // has no HasExited for IsServiceResponsive to read.
+                Process process = new Process();
+                process.StartInfo.FileName = servicePath;
+                process.StartInfo.WorkingDirectory = Path.GetDirectoryName(servicePath);
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.CreateNoWindow = true;
+                process.Start();
+                m_process = process;
 
-            // wait for the service process to signal readiness
-            bool serviceReady = iAmReady.WaitOne(ServiceReadyTimeoutMs, false);
-            // Closed whether or not the signal arrived. The helper keeps its own handle to the
-            // event.
-            iAmReady.Close();
+                // wait for the service process to signal readiness
+                serviceReady = iAmReady.WaitOne(ServiceReadyTimeoutMs, false);
+            }
+            finally
+            {
+                // Closed whether or not the signal arrived, and when the start throws. The helper
+                // keeps its own handle to the event.
+                iAmReady.Close();
+            }
             if (!serviceReady)
             {
                 throw new ApplicationException(
@@ -861,12 +879,13 @@ namespace Bentley.Connect.Advisor.OopWrapper
         {
             ChannelFactory<ICAServiceContract> factory;
             factory = new ChannelFactory<ICAServiceContract>(binding, address);
+            m_factory = factory;
             m_proxy = factory.CreateChannel();
         }
 
         /// <summary>
-        /// Safe to call repeatedly. The finally block always clears both fields, even if shutdown
-        /// throws, so IsServiceResponsive reports false afterwards.
+        /// Safe to call repeatedly. The finally block always aborts the channel factory and clears
+        /// the fields, even if shutdown throws, so IsServiceResponsive reports false afterwards.
         /// </summary>
         private void EndServiceProcess()
         {
@@ -900,6 +919,11 @@ namespace Bentley.Connect.Advisor.OopWrapper
             }
             finally
             {
+                if (null != m_factory)
+                {
+                    m_factory.Abort();
+                }
+                m_factory = null;
                 m_process = null;
                 m_proxy = null;
             }

@@ -148,6 +148,24 @@ namespace Bentley.Connect.Advisor.OopWrapper.Tests
             }
             Assert.Equal(8, CountLines("Enter StartServiceProcess"));
             Assert.Equal(8, CountLines("Bentley.Connect.Advisor.Service.exe"));
+
+            // A helper file that cannot be started fails the same way, and the calls after it
+            // return their defaults.
+            string helper = Path.Combine(Path.GetDirectoryName(typeof(CAApiOopWrapper).Assembly.Location),
+                                         "Bentley.Connect.Advisor.Service.exe");
+            File.WriteAllText(helper, "not a program");
+            try
+            {
+                using (CAApiOopWrapper wrapper = CAApiOopWrapper.WrapApi2())
+                {
+                    Assert.Equal(-1, ((ICAApi2)wrapper).Show("search"));
+                    Assert.False(((ICAApi2)wrapper).IsAdvisorDialogOpen());
+                }
+            }
+            finally
+            {
+                File.Delete(helper);
+            }
         }
 
         [Fact]

@@ -34,8 +34,7 @@ namespace Bentley.Connect.Advisor.OopWrapper
             // "5s" gives 2000.
             get
             {
-                string settingValue = string.Empty;
-                settingValue =
+                string settingValue =
                     Api2.CAApiFactory.GetApiSettingValue
                         ("CONNECTAdvisor_ServiceReadyTimeoutMs");
 
@@ -67,8 +66,7 @@ namespace Bentley.Connect.Advisor.OopWrapper
             // this on. "True" or "1" leave it off.
             get
             {
-                string settingValue = string.Empty;
-                settingValue =
+                string settingValue =
                     Api2.CAApiFactory.GetApiSettingValue
                         ("CONNECTAdvisor_DebugService");
                 // A null setting compares unequal to "true", so a missing setting means no
@@ -877,8 +875,8 @@ namespace Bentley.Connect.Advisor.OopWrapper
         /// </summary>
         private void CreateChannel(NetNamedPipeBinding binding, EndpointAddress address)
         {
-            ChannelFactory<ICAServiceContract> factory;
-            factory = new ChannelFactory<ICAServiceContract>(binding, address);
+            ChannelFactory<ICAServiceContract> factory =
+                new ChannelFactory<ICAServiceContract>(binding, address);
             m_factory = factory;
             m_proxy = factory.CreateChannel();
         }

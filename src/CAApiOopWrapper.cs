@@ -44,11 +44,9 @@ namespace Bentley.Connect.Advisor.OopWrapper
                 }
 
                 int value;
-                bool success =
-                    Int32.TryParse(settingValue,
+                if (!Int32.TryParse(settingValue,
                                     NumberStyles.Integer,
-                                    CultureInfo.InvariantCulture, out value);
-                if (!success)
+                                    CultureInfo.InvariantCulture, out value))
                 {
                     return 2000;
                 }
@@ -631,11 +629,10 @@ namespace Bentley.Connect.Advisor.OopWrapper
             //------------
             // Got here? Caller must have provided a relative path. Check in appropriate folder now
             
-            Process currentProcess = Process.GetCurrentProcess();
             // A relative path is then resolved against the host executable's folder, not the
             // working directory. For example "Docs" with host "C:\App\host.exe" gives
             // "C:\App\Docs".
-            string currentPath = currentProcess.MainModule.FileName;
+            string currentPath = Process.GetCurrentProcess().MainModule.FileName;
             if (string.IsNullOrEmpty(currentPath))
             {
                 CALogger.Instance.Error("Failed to get current process path when resolving documentation path");
@@ -862,8 +859,8 @@ namespace Bentley.Connect.Advisor.OopWrapper
             binding.SendTimeout = TimeSpan.MaxValue;          
 
             // create endpoint address
-            string endPointStr = string.Format("net.pipe://localhost/{0}/CAService", pipeName);
-            EndpointAddress endPoint = new EndpointAddress(endPointStr);
+            EndpointAddress endPoint =
+                new EndpointAddress(string.Format("net.pipe://localhost/{0}/CAService", pipeName));
 
             // create pipe binding and end point
             CreateChannel(binding, endPoint);

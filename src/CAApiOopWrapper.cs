@@ -752,7 +752,7 @@ namespace Bentley.Connect.Advisor.OopWrapper
                     CALogger.Instance.Error("m_proxy is null");
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Trace.WriteLine(e.ToString());
             }
@@ -948,7 +948,7 @@ namespace Bentley.Connect.Advisor.OopWrapper
             // The helper executable must sit next to this assembly. If it is missing, a
             // FileNotFoundException is thrown before any process object is made.
             string assemblyDir = 
-                Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string servicePath = Path.Combine(assemblyDir, "Bentley.Connect.Advisor.Service.exe");
             if (!File.Exists(servicePath))
             {
